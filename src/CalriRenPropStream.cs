@@ -4,15 +4,11 @@ using Warudo.Core;
 using Warudo.Core.Attributes;
 using Warudo.Core.Data;
 using Warudo.Core.Graphs;
-using Warudo.Core.Utils;
 using System.Collections.Generic;
 using System.Linq;
-using Warudo.Core.Localization;
 using Warudo.Plugins.Core.Assets;
 using System;
 using Object = UnityEngine.Object;
-using Cysharp.Threading.Tasks.Linq;
-using UnityEngine.SceneManagement;
 
 [NodeType(
     Id = "calriren.plugin.prop.stream",

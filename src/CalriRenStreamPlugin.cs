@@ -4,7 +4,6 @@ using Warudo.Core.Attributes;
 using Warudo.Core.Graphs;
 using Warudo.Core.Plugins;
 using Warudo.Core.Data;
-using Warudo.Core.Utils;
 
 /// <summary>
 /// The plugin registers only the asset and node types listed here, so a new node class has to be

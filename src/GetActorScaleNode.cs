@@ -7,7 +7,6 @@ using Warudo.Core.Attributes;
 using Warudo.Core.Data;
 using Warudo.Core.Graphs;
 using Warudo.Plugins.Core.Assets.Character;
-using Warudo.Core.Localization;
 
 [NodeType(
     Id = "calriren.plugin.actor.scale",
