@@ -90,4 +90,78 @@ public class AvatarStreamTests
         Assert.Equal(3, probe.entered);
         Assert.NotSame(proxy, avatar._proxyAvatarAnimator);
     }
+
+    [Fact]
+    public async Task ActorScaleComparesTheCharactersLegsWithTheStreamedOnes()
+    {
+        var osc = Host.NewScene();
+        var unbound = Host.AddNode<GetActorScaleNode>(null);
+        Assert.Equal("Please select OSC Input first", (await unbound.GetAvailableActors()).message);
+        var scale = Host.AddNode<GetActorScaleNode>(osc);
+        scale.SetDataInput(nameof(scale.targetCharacter), Humanoid.Build());
+        SendUntilApplied(osc, Host.Motion("Ken", Host.MotionBytes(Vector3.zero)));
+        var entries = (await scale.GetAvailableActors()).entries;
+        Assert.Equal("Ken (Live)", Assert.Single(entries).label);
+        scale.SetDataInput(nameof(scale.actorName), entries[0].value);
+
+        SendUntilApplied(osc, Host.Motion("Ken", Host.MotionBytes(Vector3.zero), 0.45f, 0.45f, 0.1f));
+        Host.Near(new Vector3(0.9f, 0.4f / 0.45f, 0.9f), scale.GetActorScale());
+    }
+
+    [Fact]
+    public void AMissingBonesRotationGoesToItsDistributionTargets()
+    {
+        var osc = Host.NewScene();
+        var avatar = Host.AddNode<CalrirenAvatarStream>(osc);
+        avatar.SetDataInput(nameof(avatar.targetCharacter), Humanoid.Build(HumanBodyBones.Chest, HumanBodyBones.LeftToes));
+        avatar.SetDataInput(nameof(avatar.actorName), "Ken");
+        var pose = new Dictionary<HumanBodyBones, Quaternion>
+        {
+            [HumanBodyBones.Chest] = Quaternion.Euler(40, 0, 0),
+            [HumanBodyBones.UpperChest] = Quaternion.Euler(0, 10, 0),
+            [HumanBodyBones.LeftToes] = Quaternion.Euler(0, 30, 0),
+        };
+        SendUntilApplied(osc, Host.Motion("Ken", Host.MotionBytes(Vector3.zero, pose)));
+
+        // Chest is split between Spine and UpperChest; the toes go to their parent, the foot.
+        var rotations = avatar.TargetBoneRotations();
+        Host.Near(Quaternion.Euler(20, 0, 0), rotations[(int)HumanBodyBones.Spine]);
+        Host.Near(Quaternion.Euler(20, 0, 0) * Quaternion.Euler(0, 10, 0), rotations[(int)HumanBodyBones.UpperChest]);
+        Host.Near(Quaternion.Euler(0, 30, 0), rotations[(int)HumanBodyBones.LeftFoot]);
+    }
+
+    [Fact]
+    public void AShortMotionBlobLeavesTheBonesPastItsEnd()
+    {
+        var osc = Host.NewScene();
+        var avatar = Host.AddNode<CalrirenAvatarStream>(osc);
+        avatar.SetDataInput(nameof(avatar.targetCharacter), Humanoid.Build());
+        avatar.SetDataInput(nameof(avatar.actorName), "Ken");
+        SendUntilApplied(osc, Host.Motion("Ken", Host.MotionBytes(Vector3.zero, Pose)));
+
+        // Ten bones: Hips, both legs and Spine.
+        var turned = Pose.ToDictionary(p => p.Key, p => Quaternion.identity);
+        SendUntilApplied(osc, Host.Motion("Ken", Host.MotionBytes(Vector3.zero, turned, 10)));
+        var rotations = avatar.TargetBoneRotations();
+        Host.Near(Quaternion.identity, rotations[(int)HumanBodyBones.Spine]);
+        Host.Near(Pose[HumanBodyBones.LeftUpperArm], rotations[(int)HumanBodyBones.LeftUpperArm]);
+    }
+
+    [Fact]
+    public void BonesWhoseParentIsMissingTakeTheAlternativeParent()
+    {
+        var bones = new Dictionary<HumanBodyBones, Transform>();
+        foreach (var bone in new[] { HumanBodyBones.Hips, HumanBodyBones.Spine, HumanBodyBones.Chest, HumanBodyBones.Neck, HumanBodyBones.Head, HumanBodyBones.LeftUpperArm })
+        {
+            bones[bone] = new GameObject(bone.ToString()).transform;
+        }
+        BoneUtility.SetupBoneHierarchy(bones);
+        Assert.Equal(bones[HumanBodyBones.Chest], bones[HumanBodyBones.Neck].parent);
+        Assert.Equal(bones[HumanBodyBones.Spine], bones[HumanBodyBones.LeftUpperArm].parent);
+        Assert.Equal(bones[HumanBodyBones.Neck], bones[HumanBodyBones.Head].parent);
+
+        bones.Remove(HumanBodyBones.Chest);
+        BoneUtility.SetupBoneHierarchy(bones);
+        Assert.Equal(bones[HumanBodyBones.Spine], bones[HumanBodyBones.Neck].parent);
+    }
 }
