@@ -162,7 +162,7 @@ public class CalrirenAvatarStream : Node
         {
             label = GetDisplayName(internalName),
             value = internalName.EndsWith("_Ani")
-                ? internalName.Replace("_Ani", "") + new string('\u200B', 2)
+                ? internalName.Substring(0, internalName.Length - "_Ani".Length) + new string('\u200B', 2)
                 : internalName + '\u200B'
         }).ToAutoCompleteList();
 
@@ -175,7 +175,7 @@ public class CalrirenAvatarStream : Node
 
         if (internalName.EndsWith("_Ani"))
         {
-            return internalName.Replace("_Ani", "") + " (Animation)";
+            return internalName.Substring(0, internalName.Length - "_Ani".Length) + " (Animation)";
         }
         else
         {

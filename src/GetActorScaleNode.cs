@@ -66,7 +66,7 @@ public class GetActorScaleNode : Node
         {
             label = GetDisplayName(internalName), // 表示名（例: Teacher (Animation)）
             value = internalName.EndsWith("_Ani") 
-                ? internalName.Replace("_Ani", "") + new string(ZWSP, 2) // タブ文字（Animation）を選んだ時
+                ? internalName.Substring(0, internalName.Length - "_Ani".Length) + new string(ZWSP, 2) // タブ文字（Animation）を選んだ時
                 : internalName + ZWSP // タブ文字（Live）を選んだ時
         });
 
@@ -81,9 +81,8 @@ public class GetActorScaleNode : Node
         // _Aniサフィックスを"(Animation)"に変換
         if (internalName.EndsWith("_Ani"))
         {
-            // Replace removes every "_Ani", not only the suffix, so "A_Ani_Ani" shows as "A
-            // (Animation)".
-            return internalName.Replace("_Ani", "") + " (Animation)";
+            // Only the trailing suffix is removed, so "A_Ani_Ani" shows as "A_Ani (Animation)".
+            return internalName.Substring(0, internalName.Length - "_Ani".Length) + " (Animation)";
         }
         
         // それ以外は"(Live)"を追加

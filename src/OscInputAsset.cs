@@ -366,7 +366,7 @@ public class OscInputAsset : Asset {
                     if (name.EndsWith("_Ani")) {
                         // For example, "Dancer_Ani" shows as "Dancer(A)" and "Dancer" shows as
                         // "Dancer(L)".
-                        return name.Replace("_Ani", "") + "(A)";
+                        return name.Substring(0, name.Length - "_Ani".Length) + "(A)";
                     } else {
                         return name + "(L)";
                     }

@@ -164,4 +164,23 @@ public class AvatarStreamTests
         BoneUtility.SetupBoneHierarchy(bones);
         Assert.Equal(bones[HumanBodyBones.Spine], bones[HumanBodyBones.Neck].parent);
     }
+
+    [Fact]
+    public async Task AnAnimationActorWhoseNameHoldsAniElsewhereIsPickedAndApplied()
+    {
+        var osc = Host.NewScene();
+        var avatar = Host.AddNode<CalrirenAvatarStream>(osc);
+        var scale = Host.AddNode<GetActorScaleNode>(osc);
+        avatar.SetDataInput(nameof(avatar.targetCharacter), Humanoid.Build());
+        SendUntilApplied(osc, Host.Motion("Ken_Anime_Ani", Host.MotionBytes(Vector3.zero)));
+        Assert.Equal("Ken_Anime(A)", osc.detectedActors);
+        Assert.Equal("Ken_Anime (Animation)", Assert.Single((await scale.GetAvailableActors()).entries).label);
+        var entry = Assert.Single((await avatar.GetAvailableActors()).entries);
+        Assert.Equal("Ken_Anime (Animation)", entry.label);
+
+        avatar.SetDataInput(nameof(avatar.actorName), entry.value);
+        Assert.Equal(("Ken_Anime", CalrirenAvatarStream.MotionDataType.Animation), (avatar.actorName, avatar.dataType));
+        SendUntilApplied(osc, Host.Motion("Ken_Anime_Ani", Host.MotionBytes(Vector3.zero, Pose)));
+        Host.Near(Pose[HumanBodyBones.LeftUpperArm], avatar.TargetBoneRotations()[(int)HumanBodyBones.LeftUpperArm]);
+    }
 }

@@ -1,0 +1,27 @@
+using System;
+using System.IO;
+using Warudo.Core;
+using Warudo.Core.Scenes;
+using Xunit;
+
+public class ExampleTests
+{
+    [Fact]
+    public void TheStartRunsThePluginAndPrintsOnceASecond()
+    {
+        Context.OpenedScene = new Scene();
+        var console = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            typeof(Humanoid).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "1" } });
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        Assert.Equal(2, Context.OpenedScene.Graphs.Count);
+        Assert.Matches(@"  1s ● Running \(Port: \d+\) \| \S.* \| actors: None \| props: None\n     hips \(", output.ToString());
+    }
+}
