@@ -22,16 +22,6 @@ public class AvatarStreamTests
         [HumanBodyBones.LeftUpperArm] = Quaternion.Euler(0, 0, 30),
     };
 
-    static void SendUntilApplied(OscInputAsset osc, byte[] message)
-    {
-        int received = 0;
-        System.Action<MotionData> count = _ => received++;
-        osc.onDataReceived += count;
-        Host.Send(osc.OSC_SERVER_PORT, message);
-        Assert.True(Host.RunUntil(() => received == 1));
-        osc.onDataReceived -= count;
-    }
-
     [Fact]
     public async Task StreamedMotionPosesTheProxyOfThePickedActor()
     {
@@ -60,8 +50,8 @@ public class AvatarStreamTests
         character.MainTransform.position = new Vector3(2, 0, 0);
         Host.Frames(1);
         var data = Host.MotionBytes(new Vector3(0.1f, 0.8f, 0.2f), Pose);
-        SendUntilApplied(osc, Host.Motion("Bob", data));
-        SendUntilApplied(osc, Host.Motion("Ann_Ani", data));
+        Host.SendUntilReceived(osc, Host.Motion("Bob", data));
+        Host.SendUntilReceived(osc, Host.Motion("Ann_Ani", data));
         var entries = (await avatar.GetAvailableActors()).entries;
         Assert.Equal(new[] { "Ann (Animation)", "Bob (Live)" }, entries.Select(e => e.label));
         avatar.SetDataInput(nameof(avatar.actorName), entries[0].value);
@@ -71,8 +61,8 @@ public class AvatarStreamTests
 
         // Legs of 0.45 + 0.45 on a character of 0.4 + 0.4 scale the hips by 8/9; the second frame
         // stands the feet on the ground, lifted by the clearance and the 20 cm height offset.
-        SendUntilApplied(osc, Host.Motion("Bob", data, heightOffset: 20f));
-        SendUntilApplied(osc, Host.Motion("Bob", data, heightOffset: 20f));
+        Host.SendUntilReceived(osc, Host.Motion("Bob", data, heightOffset: 20f));
+        Host.SendUntilReceived(osc, Host.Motion("Bob", data, heightOffset: 20f));
         var rotations = avatar.TargetBoneRotations();
         Host.Near(new Vector3(2 + 0.1f * 8 / 9, 0.9f, 0.2f * 8 / 9), avatar.TargetBonePositions()[(int)HumanBodyBones.Hips]);
         Host.Near(Pose[HumanBodyBones.Hips], rotations[(int)HumanBodyBones.Hips]);
@@ -81,7 +71,7 @@ public class AvatarStreamTests
 
         // Another actor's motion changes nothing.
         var before = rotations.ToArray();
-        SendUntilApplied(osc, Host.Motion("Ann_Ani", Host.MotionBytes(Vector3.zero)));
+        Host.SendUntilReceived(osc, Host.Motion("Ann_Ani", Host.MotionBytes(Vector3.zero)));
         Assert.Equal(before, avatar.TargetBoneRotations());
 
         // A new model in the same character rebuilds the proxy.
@@ -99,12 +89,12 @@ public class AvatarStreamTests
         Assert.Equal("Please select OSC Input first", (await unbound.GetAvailableActors()).message);
         var scale = Host.AddNode<GetActorScaleNode>(osc);
         scale.SetDataInput(nameof(scale.targetCharacter), Humanoid.Build());
-        SendUntilApplied(osc, Host.Motion("Ken", Host.MotionBytes(Vector3.zero)));
+        Host.SendUntilReceived(osc, Host.Motion("Ken", Host.MotionBytes(Vector3.zero)));
         var entries = (await scale.GetAvailableActors()).entries;
         Assert.Equal("Ken (Live)", Assert.Single(entries).label);
         scale.SetDataInput(nameof(scale.actorName), entries[0].value);
 
-        SendUntilApplied(osc, Host.Motion("Ken", Host.MotionBytes(Vector3.zero), 0.45f, 0.45f, 0.1f));
+        Host.SendUntilReceived(osc, Host.Motion("Ken", Host.MotionBytes(Vector3.zero), 0.45f, 0.45f, 0.1f));
         Host.Near(new Vector3(0.9f, 0.4f / 0.45f, 0.9f), scale.GetActorScale());
     }
 
@@ -121,7 +111,7 @@ public class AvatarStreamTests
             [HumanBodyBones.UpperChest] = Quaternion.Euler(0, 10, 0),
             [HumanBodyBones.LeftToes] = Quaternion.Euler(0, 30, 0),
         };
-        SendUntilApplied(osc, Host.Motion("Ken", Host.MotionBytes(Vector3.zero, pose)));
+        Host.SendUntilReceived(osc, Host.Motion("Ken", Host.MotionBytes(Vector3.zero, pose)));
 
         // Chest is split between Spine and UpperChest; the toes go to their parent, the foot.
         var rotations = avatar.TargetBoneRotations();
@@ -137,11 +127,11 @@ public class AvatarStreamTests
         var avatar = Host.AddNode<CalrirenAvatarStream>(osc);
         avatar.SetDataInput(nameof(avatar.targetCharacter), Humanoid.Build());
         avatar.SetDataInput(nameof(avatar.actorName), "Ken");
-        SendUntilApplied(osc, Host.Motion("Ken", Host.MotionBytes(Vector3.zero, Pose)));
+        Host.SendUntilReceived(osc, Host.Motion("Ken", Host.MotionBytes(Vector3.zero, Pose)));
 
         // Ten bones: Hips, both legs and Spine.
         var turned = Pose.ToDictionary(p => p.Key, p => Quaternion.identity);
-        SendUntilApplied(osc, Host.Motion("Ken", Host.MotionBytes(Vector3.zero, turned, 10)));
+        Host.SendUntilReceived(osc, Host.Motion("Ken", Host.MotionBytes(Vector3.zero, turned, 10)));
         var rotations = avatar.TargetBoneRotations();
         Host.Near(Quaternion.identity, rotations[(int)HumanBodyBones.Spine]);
         Host.Near(Pose[HumanBodyBones.LeftUpperArm], rotations[(int)HumanBodyBones.LeftUpperArm]);
@@ -172,7 +162,7 @@ public class AvatarStreamTests
         var avatar = Host.AddNode<CalrirenAvatarStream>(osc);
         var scale = Host.AddNode<GetActorScaleNode>(osc);
         avatar.SetDataInput(nameof(avatar.targetCharacter), Humanoid.Build());
-        SendUntilApplied(osc, Host.Motion("Ken_Anime_Ani", Host.MotionBytes(Vector3.zero)));
+        Host.SendUntilReceived(osc, Host.Motion("Ken_Anime_Ani", Host.MotionBytes(Vector3.zero)));
         Assert.Equal("Ken_Anime(A)", osc.detectedActors);
         Assert.Equal("Ken_Anime (Animation)", Assert.Single((await scale.GetAvailableActors()).entries).label);
         var entry = Assert.Single((await avatar.GetAvailableActors()).entries);
@@ -180,7 +170,7 @@ public class AvatarStreamTests
 
         avatar.SetDataInput(nameof(avatar.actorName), entry.value);
         Assert.Equal(("Ken_Anime", CalrirenAvatarStream.MotionDataType.Animation), (avatar.actorName, avatar.dataType));
-        SendUntilApplied(osc, Host.Motion("Ken_Anime_Ani", Host.MotionBytes(Vector3.zero, Pose)));
+        Host.SendUntilReceived(osc, Host.Motion("Ken_Anime_Ani", Host.MotionBytes(Vector3.zero, Pose)));
         Host.Near(Pose[HumanBodyBones.LeftUpperArm], avatar.TargetBoneRotations()[(int)HumanBodyBones.LeftUpperArm]);
     }
 }

@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using Warudo.Core;
 using Warudo.Core.Scenes;
 using Xunit;
@@ -10,18 +8,8 @@ public class ExampleTests
     public void TheStartRunsThePluginAndPrintsOnceASecond()
     {
         Context.OpenedScene = new Scene();
-        var console = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        try
-        {
-            typeof(Humanoid).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "1" } });
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
+        var output = Host.Capture(() => typeof(Humanoid).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "1" } }));
         Assert.Equal(2, Context.OpenedScene.Graphs.Count);
-        Assert.Matches(@"  1s ● Running \(Port: \d+\) \| \S.* \| actors: None \| props: None\n     hips \(", output.ToString());
+        Assert.Matches(@"  1s ● Running \(Port: \d+\) \| \S.* \| actors: None \| props: None\n     hips \(", output);
     }
 }

@@ -56,6 +56,38 @@ static class Host
         for (int i = 0; i < count; i++) Context.OpenedScene.Update();
     }
 
+    /// <summary>Sends a motion or prop message to the asset's motion port and runs frames until it
+    /// has arrived.</summary>
+    public static void SendUntilReceived(OscInputAsset osc, byte[] message)
+    {
+        int received = 0;
+        Action<MotionData> motion = _ => received++;
+        Action<PropData> prop = _ => received++;
+        osc.onDataReceived += motion;
+        osc.onPropDataReceived += prop;
+        Send(osc.OSC_SERVER_PORT, message);
+        Assert.True(RunUntil(() => received == 1));
+        osc.onDataReceived -= motion;
+        osc.onPropDataReceived -= prop;
+    }
+
+    /// <summary>What the action prints on the console.</summary>
+    public static string Capture(Action action)
+    {
+        var console = Console.Out;
+        var output = new System.IO.StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            action();
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        return output.ToString();
+    }
+
     public static void Send(int port, byte[] datagram)
     {
         using var client = new UdpClient();

@@ -4,16 +4,6 @@ using Xunit;
 
 public class PropStreamTests
 {
-    static void SendUntilTracked(OscInputAsset osc, byte[] message)
-    {
-        int received = 0;
-        System.Action<PropData> count = _ => received++;
-        osc.onPropDataReceived += count;
-        Host.Send(osc.OSC_SERVER_PORT, message);
-        Assert.True(Host.RunUntil(() => received == 1));
-        osc.onPropDataReceived -= count;
-    }
-
     [Fact]
     public async Task StreamedPropMovesSizesAndShowsThePickedProp()
     {
@@ -22,7 +12,7 @@ public class PropStreamTests
         Assert.Equal("Please select OSC Input first", (await unbound.GetAvailableProps()).message);
         var prop = Host.AddNode<CalriRenPropStream>(osc);
         var rotation = Quaternion.Euler(0, 90, 0);
-        SendUntilTracked(osc, Host.Prop("Ball", 0, new Vector3(1, 2, 3), rotation, new Vector3(0.2f, 0.4f, 0.6f)));
+        Host.SendUntilReceived(osc, Host.Prop("Ball", 0, new Vector3(1, 2, 3), rotation, new Vector3(0.2f, 0.4f, 0.6f)));
         var entries = (await prop.GetAvailableProps()).entries;
         Assert.Equal("Ball", Assert.Single(entries).label);
         prop.SetDataInput(nameof(prop.propName), entries[0].value);
@@ -32,7 +22,7 @@ public class PropStreamTests
         prop.SetDataInput(nameof(prop.positionOffset), new Vector3(0, 0.1f, 0));
         prop.SetDataInput(nameof(prop.rotationOffset), new Vector3(0, 0, 90));
 
-        SendUntilTracked(osc, Host.Prop("Ball", 0, new Vector3(1, 2, 3), rotation, new Vector3(0.2f, 0.4f, 0.6f)));
+        Host.SendUntilReceived(osc, Host.Prop("Ball", 0, new Vector3(1, 2, 3), rotation, new Vector3(0.2f, 0.4f, 0.6f)));
         Host.Near(new Vector3(2, 4.2f, 6), prop.GetPropPosition());
         Host.Near(new Vector3(0, 90, 90), prop.GetPropRotation());
         var shapes = prop.GetSetPropProperty().ProbObjects;
@@ -45,12 +35,12 @@ public class PropStreamTests
         prop.SetDataInput(nameof(prop.showProp), true);
         Assert.True(shapes[0].activeSelf);
 
-        SendUntilTracked(osc, Host.Prop("Ball", 1, new Vector3(1, 2, 3), rotation, new Vector3(0.2f, 0.4f, 0.6f)));
+        Host.SendUntilReceived(osc, Host.Prop("Ball", 1, new Vector3(1, 2, 3), rotation, new Vector3(0.2f, 0.4f, 0.6f)));
         Host.Near(new Vector3(0.6f, 0.6f, 0.6f), shapes[(int)PropType.Sphere].transform.localScale);
         Assert.Equal((false, true), (shapes[0].activeSelf, shapes[1].activeSelf));
 
         // Another prop's message changes nothing.
-        SendUntilTracked(osc, Host.Prop("Bat", 0, Vector3.zero, Quaternion.identity, Vector3.one));
+        Host.SendUntilReceived(osc, Host.Prop("Bat", 0, Vector3.zero, Quaternion.identity, Vector3.one));
         Assert.Equal((false, true), (shapes[0].activeSelf, shapes[1].activeSelf));
         Host.Near(new Vector3(0, 90, 90), prop.GetPropRotation());
     }

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using DG.Tweening;
 using UnityEngine;
@@ -12,18 +11,8 @@ public class TemplateTests
 {
     static (Graph graph, string prompt) Press(Action trigger)
     {
-        var console = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        try
-        {
-            trigger();
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
-        return (Assert.Single(Context.OpenedScene.Graphs), output.ToString());
+        var prompt = Host.Capture(trigger);
+        return (Assert.Single(Context.OpenedScene.Graphs), prompt);
     }
 
     static string[] Describe(Graph graph) =>
