@@ -59,8 +59,9 @@ public class AvatarStreamTests
         avatar.SetDataInput(nameof(avatar.actorName), entries[1].value);
         Assert.Equal(("Bob", CalrirenAvatarStream.MotionDataType.Live), (avatar.actorName, avatar.dataType));
 
-        // Legs of 0.45 + 0.45 on a character of 0.4 + 0.4 scale the hips by 8/9; the second frame
-        // stands the feet on the ground, lifted by the clearance and the 20 cm height offset.
+        // Legs of 0.45 + 0.45 on a character of 0.4 + 0.4 scale the hips by 8/9. The hip offset
+        // measured on the first posed frame stands the feet on the ground from the second on;
+        // without hip correction only the 20 cm height offset lifts them.
         Host.SendUntilReceived(osc, Host.Motion("Bob", data, heightOffset: 20f));
         Host.SendUntilReceived(osc, Host.Motion("Bob", data, heightOffset: 20f));
         var rotations = avatar.TargetBoneRotations();
@@ -68,6 +69,9 @@ public class AvatarStreamTests
         Host.Near(Pose[HumanBodyBones.Hips], rotations[(int)HumanBodyBones.Hips]);
         Host.Near(Pose[HumanBodyBones.LeftUpperArm], rotations[(int)HumanBodyBones.LeftUpperArm]);
         Host.Near(new Vector3(-0.25f, 0, 0), avatar.TargetBonePositions()[(int)HumanBodyBones.LeftLowerArm]);
+        avatar.SetDataInput(nameof(avatar.useHipCorrection), false);
+        Host.SendUntilReceived(osc, Host.Motion("Bob", data, heightOffset: 20f));
+        Assert.Equal(0.8f * 8 / 9 + 0.2f, avatar.TargetBonePositions()[(int)HumanBodyBones.Hips].y, 3);
 
         // Another actor's motion changes nothing.
         var before = rotations.ToArray();
