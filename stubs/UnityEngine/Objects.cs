@@ -124,11 +124,7 @@ namespace UnityEngine
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
-        public Vector3 localEulerAngles
-        {
-            get => localRotation.eulerAngles;
-            set => localRotation = Quaternion.Euler(value);
-        }
+        public Vector3 localEulerAngles => localRotation.eulerAngles;
 
         public Vector3 TransformPoint(Vector3 point)
         {
