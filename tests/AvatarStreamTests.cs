@@ -151,12 +151,13 @@ public class AvatarStreamTests
         }
         BoneUtility.SetupBoneHierarchy(bones);
         Assert.Equal(bones[HumanBodyBones.Chest], bones[HumanBodyBones.Neck].parent);
-        Assert.Equal(bones[HumanBodyBones.Spine], bones[HumanBodyBones.LeftUpperArm].parent);
+        Assert.Equal(bones[HumanBodyBones.Chest], bones[HumanBodyBones.LeftUpperArm].parent);
         Assert.Equal(bones[HumanBodyBones.Neck], bones[HumanBodyBones.Head].parent);
 
         bones.Remove(HumanBodyBones.Chest);
         BoneUtility.SetupBoneHierarchy(bones);
         Assert.Equal(bones[HumanBodyBones.Spine], bones[HumanBodyBones.Neck].parent);
+        Assert.Equal(bones[HumanBodyBones.Spine], bones[HumanBodyBones.LeftUpperArm].parent);
     }
 
     [Fact]

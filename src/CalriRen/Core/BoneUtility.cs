@@ -323,9 +323,11 @@ namespace CalriRen.Core
             alternativeHierarchy.Add((HumanBodyBones.LeftShoulder, HumanBodyBones.Chest));
             alternativeHierarchy.Add((HumanBodyBones.RightShoulder, HumanBodyBones.Chest));
             // This applies only when LeftShoulder is absent. For example, with no shoulder and no
-            // UpperChest, the arm goes straight to Spine.
+            // UpperChest, the arm goes to Chest, and to Spine only when Chest is missing too.
             alternativeHierarchy.Add((HumanBodyBones.LeftUpperArm, HumanBodyBones.UpperChest));
             alternativeHierarchy.Add((HumanBodyBones.RightUpperArm, HumanBodyBones.UpperChest));
+            alternativeHierarchy.Add((HumanBodyBones.LeftUpperArm, HumanBodyBones.Chest));
+            alternativeHierarchy.Add((HumanBodyBones.RightUpperArm, HumanBodyBones.Chest));
             
             // 备选方案2：连接到脊柱
             alternativeHierarchy.Add((HumanBodyBones.Neck, HumanBodyBones.Spine));
