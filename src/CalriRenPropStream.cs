@@ -100,7 +100,7 @@ public class CalriRenPropStream : Node
         // init osc port
         Watch(nameof(oscInputAsset), InitOSC, true);
         // instantiate prop prefab object in scene
-        propPrefab = Plugin.ModHost.Assets.Instantiate<GameObject>(@"Assets/CalriRenPlugin/PropPrefab.prefab");
+        propPrefab = Plugin.ModHost.Assets.Load<GameObject>(@"Assets/CalriRenPlugin/PropPrefab.prefab");
         instancedPropObj = Object.Instantiate(propPrefab, Vector3.zero, Quaternion.identity);
 
         // init setpropproperty script on instantiated ref object

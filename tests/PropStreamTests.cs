@@ -11,6 +11,8 @@ public class PropStreamTests
         var unbound = Host.AddNode<CalriRenPropStream>(null);
         Assert.Equal("Please select OSC Input first", (await unbound.GetAvailableProps()).message);
         var prop = Host.AddNode<CalriRenPropStream>(osc);
+        // The prefab is loaded, not put in the scene beside its clone.
+        Assert.Null(GameObject.Find(prop.propPrefab.name));
         var rotation = Quaternion.Euler(0, 90, 0);
         Host.SendUntilReceived(osc, Host.Prop("Ball", 0, new Vector3(1, 2, 3), rotation, new Vector3(0.2f, 0.4f, 0.6f)));
         var entries = (await prop.GetAvailableProps()).entries;

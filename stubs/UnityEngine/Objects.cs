@@ -36,13 +36,14 @@ namespace UnityEngine
             return copy;
         }
 
-        /// <summary>A destroyed GameObject is deactivated and taken out of its parent.</summary>
+        /// <summary>A destroyed GameObject is deactivated, taken out of its parent and out of the scene.</summary>
         public static void Destroy(Object obj)
         {
             if (obj is GameObject go)
             {
                 go.SetActive(false);
                 go.transform.SetParentLocal(null);
+                GameObject.scene.Remove(go);
             }
         }
     }
@@ -51,11 +52,18 @@ namespace UnityEngine
     {
         readonly List<Component> components = new List<Component>();
 
+        /// <summary>The scene: every GameObject made and not destroyed, but for a loaded prefab's.</summary>
+        internal static readonly List<GameObject> scene = new List<GameObject>();
+
         public GameObject(string name)
         {
             this.name = name;
             transform = AddComponent<Transform>();
+            scene.Add(this);
         }
+
+        /// <summary>An active GameObject of the scene with that name, or null.</summary>
+        public static GameObject Find(string name) => scene.Find(g => g.activeSelf && g.name == name);
 
         public Transform transform { get; }
         public GameObject gameObject => this;

@@ -1,5 +1,5 @@
 // Stand-in for the host program's plug-in loading (Warudo.Core.Plugins): a plug-in is created from
-// its PluginType, and its mod host instantiates prefabs from the plug-in's folder. A prefab file is
+// its PluginType, and its mod host loads prefabs from the plug-in's folder. A prefab file is
 // read for its GameObjects' names and their Transforms' parent links only.
 using System;
 using System.Collections.Generic;
@@ -48,8 +48,9 @@ namespace Warudo.Core.Plugins
 
         internal ModAssets(string folder) { this.folder = folder; }
 
-        /// <summary>Builds the prefab's GameObject tree from the file at path, in the plug-in's folder.</summary>
-        public T Instantiate<T>(string path) where T : UnityEngine.Object
+        /// <summary>Builds the prefab's GameObject tree from the file at path, in the plug-in's
+        /// folder, as an asset: not in the scene.</summary>
+        public T Load<T>(string path) where T : UnityEngine.Object
         {
             var yaml = new YamlStream();
             using (var reader = File.OpenText(Path.Combine(folder, path))) yaml.Load(reader);
@@ -74,6 +75,7 @@ namespace Warudo.Core.Plugins
                 if (parent == null) prefab = objects[gameObject];
                 else objects[gameObject].transform.parent = objects[parent].transform;
             }
+            foreach (var gameObject in objects.Values) GameObject.scene.Remove(gameObject);
             return (T)(UnityEngine.Object)prefab;
         }
 
