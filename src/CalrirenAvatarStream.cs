@@ -367,8 +367,16 @@ public class CalrirenAvatarStream : Node
         _isInitialized = true;
     }
 
+    // The asset subscribed to, so that changing or reassigning the input detaches it first.
+    OscInputAsset _subscribedOscInput;
+
     public void InitOSC()
     {
+        if (_subscribedOscInput != null)
+        {
+            _subscribedOscInput.onDataReceived -= ReciveDataEvent;
+        }
+        _subscribedOscInput = oscInputAsset;
         if (oscInputAsset != null)
         {
             oscInputAsset.onDataReceived += ReciveDataEvent;
@@ -423,6 +431,8 @@ public class CalrirenAvatarStream : Node
     #region TPose Init
     void InitializeTargetBoneRotations()
     {
+        if (targetAvatarAnimator == null) return;
+
         Quaternion rootRotation = targetAvatarAnimator.transform.rotation;
 
         foreach (HumanBodyBones humanBone in BoneUtility.BoneList)
@@ -457,7 +467,7 @@ public class CalrirenAvatarStream : Node
     /// </summary>
     void RestoreSkeletonTPose()
     {
-        if (targetAvatarAnimator.avatar == null) return;
+        if (targetAvatarAnimator == null || targetAvatarAnimator.avatar == null) return;
 
         var skeleton = targetAvatarAnimator.avatar.humanDescription.skeleton;
 

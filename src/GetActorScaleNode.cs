@@ -162,8 +162,16 @@ public class GetActorScaleNode : Node
         base.OnDestroy();
     }
 
+    // The asset subscribed to, so that changing the input detaches the old one.
+    private OscInputAsset _subscribedOscInput;
+
     public void InitOSC()
     {
+        if (_subscribedOscInput != null)
+        {
+            _subscribedOscInput.onDataReceived -= this.ReciveDataEvent;
+        }
+        _subscribedOscInput = oscInputAsset;
         if (oscInputAsset != null)
         {
             // Removing first keeps the handler from being subscribed twice when the asset is

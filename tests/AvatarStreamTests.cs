@@ -32,6 +32,13 @@ public class AvatarStreamTests
         avatar.Graph.AddFlowConnection(avatar, nameof(avatar.onCharacterChanged), probe, "Enter");
         var lowerArm = character.Animator.GetBoneTransform(HumanBodyBones.LeftLowerArm);
 
+        // Setting the input again, or another in its place, leaves one subscription, on the input in use.
+        avatar.SetDataInput(nameof(avatar.oscInputAsset), new OscInputAsset());
+        Assert.Null(osc.onDataReceived);
+        avatar.SetDataInput(nameof(avatar.oscInputAsset), osc);
+        avatar.SetDataInput(nameof(avatar.oscInputAsset), osc);
+        Assert.Single(osc.onDataReceived.GetInvocationList());
+
         // Both T-pose modes undo a pose the character had.
         foreach (var mode in new[] { CalrirenAvatarStream.TPoseInitMode.OriginalSkeleton, CalrirenAvatarStream.TPoseInitMode.AnimatorDefault })
         {
@@ -100,6 +107,24 @@ public class AvatarStreamTests
 
         Host.SendUntilReceived(osc, Host.Motion("Ken", Host.MotionBytes(Vector3.zero), 0.45f, 0.45f, 0.1f));
         Host.Near(new Vector3(0.9f, 0.4f / 0.45f, 0.9f), scale.GetActorScale());
+    }
+
+    [Fact]
+    public void ACharacterWhoseModelIsNotLoadedYetIsTakenOnceItLoads()
+    {
+        var osc = Host.NewScene();
+        var avatar = Host.AddNode<CalrirenAvatarStream>(osc);
+        var character = Humanoid.Build();
+        var animator = character.Animator;
+        character.Animator = null;
+        avatar.SetDataInput(nameof(avatar.targetCharacter), character);
+        Host.Frames(1);
+        Assert.Null(avatar._proxyAvatarAnimator);
+
+        character.Animator = animator;
+        character.Source = "loaded model";
+        Host.Frames(1);
+        Assert.NotNull(avatar._proxyAvatarAnimator);
     }
 
     [Fact]
