@@ -162,6 +162,7 @@ public class CalriRenPropStream : Node
             if (propName == propData.propName)
             {
                 // transform data
+                instancedPropObj.transform.rotation = propData.propRotation * Quaternion.Euler(rotationOffset);
                 Vector3 pos = propData.propPosition + instancedPropObj.transform.rotation * positionOffset;
                 Vector3 scale = propData.propScale;
                 if (enableScaleSync)
@@ -169,7 +170,6 @@ public class CalriRenPropStream : Node
                     pos = ApplyAvatarScale(pos);
                 }
 
-                instancedPropObj.transform.rotation = propData.propRotation * Quaternion.Euler(rotationOffset);
                 instancedPropObj.transform.position = pos;
 
                 // Runs on every matching packet, so a change of type or scale on the stream is

@@ -285,6 +285,7 @@ public class CalrirenAvatarStream : Node
         {
             Destroy(_proxyAvatarAnimator.gameObject);
         }
+        Destroy(calrirenAvatarStream);
     }
 
     bool _isInitialized = false;

@@ -25,7 +25,8 @@ public class PropStreamTests
         prop.SetDataInput(nameof(prop.rotationOffset), new Vector3(0, 0, 90));
 
         Host.SendUntilReceived(osc, Host.Prop("Ball", 0, new Vector3(1, 2, 3), rotation, new Vector3(0.2f, 0.4f, 0.6f)));
-        Host.Near(new Vector3(2, 4.2f, 6), prop.GetPropPosition());
+        // The position offset turns with this message's rotation, the rotation offset included.
+        Host.Near(new Vector3(2, 4, 6.2f), prop.GetPropPosition());
         Host.Near(new Vector3(0, 90, 90), prop.GetPropRotation());
         var shapes = prop.GetSetPropProperty().ProbObjects;
         var cube = shapes[(int)PropType.Cube].transform;
