@@ -13,14 +13,13 @@ public class MotionDataParser
         offset += 4;
         float qx = BitConverter.ToSingle(data, offset);
         offset += 4;
-        float qz = BitConverter.ToSingle(data, offset);
-        offset += 4;
         float qy = BitConverter.ToSingle(data, offset);
         offset += 4;
+        float qz = BitConverter.ToSingle(data, offset);
+        offset += 4;
 
-        // Components are read in the order w, x, z, y and passed as (x, z, y, w), so the second
-        // and third stored floats become y and z of the result.
-        return new Quaternion(qx, qz, qy, qw);
+        // Components are stored in the order w, x, y, z.
+        return new Quaternion(qx, qy, qz, qw);
     }
 
     /// <summary>
