@@ -162,8 +162,8 @@ public class CalrirenAvatarStream : Node
         {
             label = GetDisplayName(internalName),
             value = internalName.EndsWith("_Ani")
-                ? internalName.Substring(0, internalName.Length - "_Ani".Length) + new string('\u200B', 2)
-                : internalName + '\u200B'
+                ? internalName.Substring(0, internalName.Length - "_Ani".Length) + new string(ZWSP, 2)
+                : internalName + ZWSP
         }).ToAutoCompleteList();
 
         return UniTask.FromResult(autoCompleteList);
