@@ -76,8 +76,8 @@ public class CalrirenAvatarStream : Node
     [HideInInspector]
     public Animator _proxyAvatarAnimator;
 
-    public Quaternion[] boneRotations = new Quaternion[55];
-    public Vector3[] bonePositions = new Vector3[55];
+    public Quaternion[] boneRotations = new Quaternion[(int)HumanBodyBones.LastBone];
+    public Vector3[] bonePositions = new Vector3[(int)HumanBodyBones.LastBone];
 
     public Dictionary<HumanBodyBones, Quaternion> _initialBoneRotations = new Dictionary<HumanBodyBones, Quaternion>();
     private Dictionary<HumanBodyBones, Quaternion> _originalBoneRotations = new Dictionary<HumanBodyBones, Quaternion>();
@@ -826,10 +826,10 @@ public class CalrirenAvatarStream : Node
     }
 
     /// <summary>
-    /// The arrays are indexed by the HumanBodyBones value, and LastBone is 55, which matches the
-    /// array length of 55. Hips are exported in world space and all other bones in local space.
-    /// Each rotation is multiplied by the bone's initial rotation relative to the root. Bones
-    /// without a proxy or an initial rotation keep their previous values.
+    /// The arrays are indexed by the HumanBodyBones value, and LastBone is their length. Hips are
+    /// exported in world space and all other bones in local space. Each rotation is multiplied by
+    /// the bone's initial rotation relative to the root. Bones without a proxy or an initial
+    /// rotation keep their previous values.
     /// </summary>
     void SetBoneRotationsAndPositions()
     {
