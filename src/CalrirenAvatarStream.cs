@@ -577,7 +577,7 @@ public class CalrirenAvatarStream : Node
                 _lowerLegLength = motionData.lowerLegLength;
                 _hipToUpperLegLength = motionData.hipToUpperLegLength;
 
-                _rootPosition = new Vector3(motionData.rootPosition.x, motionData.rootPosition.y, motionData.rootPosition.z);
+                _rootPosition = motionData.rootPosition;
                 _externalHeightOffset = motionData.heightOffset;
 
                 // SetTransform must run before SetBoneRotationsAndPositions, because the output
@@ -838,12 +838,11 @@ public class CalrirenAvatarStream : Node
             HumanBodyBones boneType = (HumanBodyBones)i;
             if (boneType == HumanBodyBones.LastBone) continue;
 
-            Transform boneTransform = null;
-            if (_proxyBones.TryGetValue(boneType, out boneTransform) && boneTransform != null)
+            if (_proxyBones.TryGetValue(boneType, out Transform boneTransform) && boneTransform != null)
             {
                 if (_initialBoneRotations.ContainsKey(boneType))
                 {
-                    if (i == (int)HumanBodyBones.Hips)
+                    if (boneType == HumanBodyBones.Hips)
                     {
                         boneRotations[i] = boneTransform.rotation * _initialBoneRotations[boneType];
                         bonePositions[i] = boneTransform.position;
